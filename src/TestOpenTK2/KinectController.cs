@@ -24,7 +24,7 @@ namespace TestOpenTK2 {
         private bool readSpeechState = false;
         private bool isFog = false;
         private bool isToon = false;
-        private bool firstTimeConstructing = true;
+        private static bool firstTimeConstructing = true;
 
         /// <summary>
         /// Throws KinectInitException when no sensor is present or it is not connected, so the
