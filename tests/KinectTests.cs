@@ -18,9 +18,9 @@ namespace Flight.Tests
     {
         private readonly string stateFile = Path.GetTempFileName();
 
-        private KinectController Plug(string state)
+        private KinectController Plug()
         {
-            File.WriteAllText(stateFile, state);
+            File.WriteAllText(stateFile, "");
             Environment.SetEnvironmentVariable("KINECT_STANDIN", stateFile);
             try
             {
@@ -52,7 +52,7 @@ namespace Flight.Tests
         [Fact]
         public void ArmsSteerAndDepthSetsTheThrottle()
         {
-            KinectController kinect = Plug("");
+            KinectController kinect = Plug();
             string body = "ShoulderCenter 0 0 2\nSpine 0 -0.5 2\n";
 
             File.WriteAllText(stateFile, body + "HandLeft -0.5 0 2\nHandRight 0.5 0 2\ndepth 1500\n");
@@ -89,7 +89,7 @@ namespace Flight.Tests
             int[] fds = new int[2];
             Assert.Equal(0, pipe(fds));
             Assert.Equal(0, dup2(fds[0], 0));
-            KinectController kinect = Plug("");
+            KinectController kinect = Plug();
             Action<string> say = words => write(fds[1], Encoding.ASCII.GetBytes(words + "\n"), (IntPtr)(words.Length + 1));
 
             say("fog");
