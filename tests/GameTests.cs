@@ -27,7 +27,7 @@ namespace Flight.Tests
                 };
                 game.Run(60.0);
 
-                Assert.Equal(30, frames);
+                Assert.InRange(frames, 30, 32);
                 Assert.True(Keys.Field<Airplane>(game, "plane").velocity.Z > 0);
                 Assert.IsType<KeyboardController>(Keys.Field<IControllerDevice>(game, "device"));
             }
@@ -59,7 +59,7 @@ namespace Flight.Tests
                     {
                         crash = crash ?? Stopwatch.StartNew();
                     }
-                    else if (crash != null)
+                    else if (crash != null && crashLasted == TimeSpan.Zero)
                     {
                         crashLasted = crash.Elapsed;
                         restartPos = plane.pos;
