@@ -27,11 +27,14 @@ namespace StarterKit
         }
 
         /// <summary>
-        /// Makes a new GL texture from the image; it stays bound.
+        /// Loads the image into the GL texture id, or into a new one when id is 0; it stays bound.
         /// </summary>
-        internal static int LoadTexture(Bitmap image)
+        internal static int LoadTexture(Bitmap image, int id = 0)
         {
-            int id = GL.GenTexture();
+            if (id == 0)
+            {
+                id = GL.GenTexture();
+            }
             GL.BindTexture(TextureTarget.Texture2D, id);
             BitmapData data = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba, image.Width, image.Height, 0, OpenTK.Graphics.OpenGL.PixelFormat.Bgra, PixelType.UnsignedByte, data.Scan0);

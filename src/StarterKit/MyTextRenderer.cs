@@ -65,8 +65,7 @@ namespace StarterKit
                         }
                     }
                     GL.PushAttrib(AttribMask.TextureBit);
-                    GL.DeleteTexture(texture);
-                    texture = MyImageRenderer.LoadTexture(bitmap);
+                    texture = MyImageRenderer.LoadTexture(bitmap, texture);
                     GL.PopAttrib();
                     changed = false;
                 }
