@@ -76,6 +76,11 @@ namespace Flight.Tests
                 // Half throttle: 40 N of thrust against 0.001 v^2 of drag.
                 Assert.InRange(plane.velocity.Length, 190, 200.01);
                 Assert.InRange(plane.pos.Y, -0.5, 0.5);
+
+                // Without propellers it flies the same.
+                plane = new Airplane(new KeyboardController(Keys.NewDevice()), new StreamReader(Game.MEDIA_FOLDER + "cessna_no_props.obj"), 0.4f);
+                Fly(plane, 60);
+                Assert.Equal(speedAfterASecond, plane.velocity.Z);
             }
         }
 

@@ -18,8 +18,17 @@ namespace Flight.Tests
                 int frames = 0;
                 game.UpdateFrame += (sender, e) =>
                 {
-                    if (++frames == 30)
+                    if (++frames == 10)
                     {
+                        Keys.Hold(game.Keyboard, Key.Number5);
+                    }
+                    if (frames == 30)
+                    {
+                        // The Doppler view's listener stays still while the engine flies past.
+                        AudioServer audio = Keys.Field<AudioServer>(game, "audioServer");
+                        Assert.Equal(Vector3.Zero, Keys.Field<Vector3>(audio, "listenerVel"));
+                        Assert.True(Keys.Field<Vector3>(audio, "sourceVel").Z > 0);
+
                         Assert.Equal("KinectFlight", game.Title);
                         Assert.Equal(new System.Drawing.Size(800, 600), game.ClientSize);
                         Keys.Hold(game.Keyboard, Key.Escape);

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Research.Kinect.Nui;
 using OpenTK;
 using TestOpenTK2;
 using Xunit;
@@ -43,10 +44,14 @@ namespace Flight.Tests
         }
 
         [Fact]
-        public void NoSensorGivesTheDisconnectedMessage()
+        public void NoSensorGivesTheDisconnectedMessageAndOneStatusHandler()
         {
-            KinectInitException e = Assert.Throws<KinectInitException>(() => new KinectController(null));
-            Assert.Equal("Please plug in your Kinect", e.Message);
+            for (int i = 0; i < 2; i++)
+            {
+                KinectInitException e = Assert.Throws<KinectInitException>(() => new KinectController(null));
+                Assert.Equal("Please plug in your Kinect", e.Message);
+            }
+            Assert.Single(Keys.Field<MulticastDelegate>(Runtime.Kinects, "StatusChanged").GetInvocationList());
         }
 
         [Fact]

@@ -178,9 +178,9 @@ namespace StarterKit
                         throw new InvalidOperationException("Bad CameraMode " + camera);
                 }
                 // Positions and velocities are scaled by 0.01 into audio units; the listener gets
-                // the plane's velocity so the engine sound has no Doppler shift unless the camera
-                // is fixed.
-                audioServer.AdjustPositions(plane.pos * (0.01f), plane.velocity * (0.01f), eye * (0.01f), plane.velocity * (0.01f));
+                // the plane's velocity so the engine sound has no Doppler shift, except in the
+                // Doppler view, whose camera stays at its placed position.
+                audioServer.AdjustPositions(plane.pos * (0.01f), plane.velocity * (0.01f), eye * (0.01f), camera == CameraMode.DOPPLER ? Vector3.Zero : plane.velocity * (0.01f));
 
                 // UPDATE HUD
                 textRenderer.Update(0, "Velocity: " + plane.velocity.Length);

@@ -49,9 +49,11 @@ namespace TestOpenTK2 {
       // make sure we call the base class implementation first
       base.HandleForces();
       //Rotate propellers
-      propeller1.up = Vector3.Transform(propeller1.up, Quaternion.FromAxisAngle(Vector3.UnitZ, 1.6f));
-      // Both are set from propeller1's up vector so the two propellers stay at the same angle.
-      propeller2.up = Vector3.Transform(propeller1.up, Quaternion.FromAxisAngle(Vector3.UnitZ, 1.6f));
+      if (propeller1 != null) {
+        propeller1.up = Vector3.Transform(propeller1.up, Quaternion.FromAxisAngle(Vector3.UnitZ, 1.6f));
+        // Each turns its own up vector by the same step, so the two propellers stay at the same angle.
+        propeller2.up = Vector3.Transform(propeller2.up, Quaternion.FromAxisAngle(Vector3.UnitZ, 1.6f));
+      }
 
       // Update first, for each frame we can only read once
       controller.Update();

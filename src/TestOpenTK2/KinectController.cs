@@ -7,6 +7,7 @@ using Microsoft.Speech.AudioFormat;
 using Microsoft.Speech.Recognition;
 using System.Linq;
 using System.Threading;
+using System.Runtime.CompilerServices;
 
 namespace TestOpenTK2 {
     /// <summary>
@@ -16,6 +17,7 @@ namespace TestOpenTK2 {
     class KinectController : IControllerDevice {
         private Runtime Kinect;
         private static bool speechRunning = true;
+        private static Thread speechThread;
         private StarterKit.Game parent;
 
         private Vector2 joy = new Vector2(0.5f, 0.5f);
@@ -54,10 +56,17 @@ namespace TestOpenTK2 {
             Kinect.SkeletonFrameReady += kinect_SkeletonFrameReady;
             Kinect.DepthFrameReady += kinect_DepthFrameReady;
 
+            // The last controller's speech thread is stopped and waited for, so it cannot miss the
+            // cleared flag and run on beside the new one.
+            speechRunning = false;
+            if (speechThread != null) {
+                speechThread.Join();
+            }
             speechRunning = true;
             // The background thread does not keep the process alive; it stops by polling
             // speechRunning.
-            new Thread(new ThreadStart(SpeechEngine)) { IsBackground = true }.Start();
+            speechThread = new Thread(new ThreadStart(SpeechEngine)) { IsBackground = true };
+            speechThread.Start();
             
         }
 
@@ -184,6 +193,7 @@ namespace TestOpenTK2 {
             Console.Write("\rSpeech Hypothesized: \t{0}", e.Result.Text);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void SreSpeechRecognized(object sender, SpeechRecognizedEventArgs e) {
             Console.WriteLine("Confidence: " + e.Result.Confidence);
             // Results below 0.7 confidence are ignored.
@@ -359,6 +369,7 @@ namespace TestOpenTK2 {
         /// A camera mode already read by GetCameraMode reverts to NO_KEY here, so a spoken command
         /// acts once like a key press.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Update() {
             if (readSpeechState) {
                 readSpeechState = false;

@@ -82,6 +82,9 @@ namespace Microsoft.Speech.Recognition {
         private readonly List<string> phrases = new List<string>();
         private TextReader input;
         private volatile bool recognizing;
+        // All engines hear the one standard input, so a line read by a stopped engine's thread goes
+        // to the engine that recognizes now.
+        private static volatile SpeechRecognitionEngine hearing;
 
         public event EventHandler<SpeechHypothesizedEventArgs> SpeechHypothesized;
         public event EventHandler<SpeechRecognizedEventArgs> SpeechRecognized;
@@ -104,6 +107,7 @@ namespace Microsoft.Speech.Recognition {
 
         public void RecognizeAsync(RecognizeMode mode) {
             recognizing = true;
+            hearing = this;
             new Thread(Recognize) { IsBackground = true }.Start();
         }
 
@@ -117,20 +121,26 @@ namespace Microsoft.Speech.Recognition {
 
         private void Recognize() {
             string line;
-            while (recognizing && (line = input.ReadLine()) != null && recognizing) {
-                string heard = line.Trim().ToLowerInvariant();
-                if (SpeechHypothesized != null) {
-                    SpeechHypothesized(this, new SpeechHypothesizedEventArgs { Result = new RecognitionResult(heard, 0) });
+            while (recognizing && (line = input.ReadLine()) != null) {
+                if (hearing.recognizing) {
+                    hearing.Hear(line);
                 }
-                string nearest = phrases.OrderBy(phrase => Distance(heard, phrase)).First();
-                RecognitionResult result = new RecognitionResult(nearest, 1.0f - Distance(heard, nearest) / (float)Math.Max(heard.Length, nearest.Length));
-                if (result.Confidence >= 0.5f) {
-                    if (SpeechRecognized != null) {
-                        SpeechRecognized(this, new SpeechRecognizedEventArgs { Result = result });
-                    }
-                } else if (SpeechRecognitionRejected != null) {
-                    SpeechRecognitionRejected(this, new SpeechRecognitionRejectedEventArgs { Result = result });
+            }
+        }
+
+        private void Hear(string line) {
+            string heard = line.Trim().ToLowerInvariant();
+            if (SpeechHypothesized != null) {
+                SpeechHypothesized(this, new SpeechHypothesizedEventArgs { Result = new RecognitionResult(heard, 0) });
+            }
+            string nearest = phrases.OrderBy(phrase => Distance(heard, phrase)).First();
+            RecognitionResult result = new RecognitionResult(nearest, 1.0f - Distance(heard, nearest) / (float)Math.Max(heard.Length, nearest.Length));
+            if (result.Confidence >= 0.5f) {
+                if (SpeechRecognized != null) {
+                    SpeechRecognized(this, new SpeechRecognizedEventArgs { Result = result });
                 }
+            } else if (SpeechRecognitionRejected != null) {
+                SpeechRecognitionRejected(this, new SpeechRecognitionRejectedEventArgs { Result = result });
             }
         }
 
