@@ -77,7 +77,7 @@ namespace StarterKit
             }     
             
             plane = new Airplane(device, new StreamReader(MEDIA_FOLDER +  "cessna_no_props.obj"), 0.4f, MEDIA_FOLDER + "propeller.obj");
-            plane.pos = new Vector3(PLANE_START_POS); 
+            plane.pos = PLANE_START_POS; 
             scene = new Body(new StreamReader(MEDIA_FOLDER + "fs_scene2_tri.obj"), 1000.0f);
 
             bsodImage = new MyImageRenderer(MEDIA_FOLDER + "bsod.png", ClientSize);
@@ -155,20 +155,19 @@ namespace StarterKit
                         modelview = Matrix4.LookAt(eye, plane.pos + plane.target, Vector3.UnitY);
                         break;
                     case CameraMode.FIXED:
-                        eye = (plane.pos - ((50.0f) * plane.target));
+                        eye = plane.pos - 50.0f * plane.target;
                         modelview = Matrix4.LookAt(eye, plane.pos + plane.target, plane.up);
                         break;
                     case CameraMode.WIDE:
-                        Vector3 tempEye = new Vector3(plane.pos - ((100.0f) * plane.target));
+                        eye = plane.pos - 100.0f * plane.target;
                         // Keeps the eye level with the plane so the wide view does not tilt when
                         // the plane climbs or dives.
-                        tempEye.Y = plane.pos.Y;
-                        modelview = Matrix4.LookAt(tempEye, plane.pos + ((100.0f) * plane.target), plane.up);
-                        eye = tempEye;
+                        eye.Y = plane.pos.Y;
+                        modelview = Matrix4.LookAt(eye, plane.pos + 100.0f * plane.target, plane.up);
                         break;
                     case CameraMode.FIRST_PERSON:
-                        eye = (plane.pos + ((4.0f) * plane.target));
-                        modelview = Matrix4.LookAt(eye, plane.pos + ((10.0f) * plane.target), plane.up);
+                        eye = plane.pos + 4.0f * plane.target;
+                        modelview = Matrix4.LookAt(eye, plane.pos + 10.0f * plane.target, plane.up);
                         break;
                     case CameraMode.DOPPLER:
                         eye = placedPosition;
@@ -180,7 +179,7 @@ namespace StarterKit
                 // Positions and velocities are scaled by 0.01 into audio units; the listener gets
                 // the plane's velocity so the engine sound has no Doppler shift, except in the
                 // Doppler view, whose camera stays at its placed position.
-                audioServer.AdjustPositions(plane.pos * (0.01f), plane.velocity * (0.01f), eye * (0.01f), camera == CameraMode.DOPPLER ? Vector3.Zero : plane.velocity * (0.01f));
+                audioServer.AdjustPositions(plane.pos * 0.01f, plane.velocity * 0.01f, eye * 0.01f, camera == CameraMode.DOPPLER ? Vector3.Zero : plane.velocity * 0.01f);
 
                 // UPDATE HUD
                 textRenderer.Update(0, "Velocity: " + plane.velocity.Length);
@@ -189,7 +188,7 @@ namespace StarterKit
             {
                 // Holds the plane at the start until the explosion sound ends, then flying
                 // resumes.
-                plane.pos = new Vector3(PLANE_START_POS);
+                plane.pos = PLANE_START_POS;
                 plane.velocity = new Vector3();
                 plane.up = Vector3.UnitY;
                 plane.target = Vector3.UnitZ;
@@ -288,7 +287,7 @@ namespace StarterKit
             // returning.
             GL.Viewport(this.ClientRectangle.X, this.ClientRectangle.Y, COLLISION_WINDOW_SIZE, COLLISION_WINDOW_SIZE);
 
-            Vector3 eye = (plane.pos - ((10.0f) * plane.target));
+            Vector3 eye = plane.pos - 10.0f * plane.target;
             GL.MatrixMode(MatrixMode.Modelview);
             Matrix4 modelview = Matrix4.LookAt(eye, plane.pos + plane.target, Vector3.UnitY);
             GL.LoadMatrix(ref modelview);
