@@ -130,31 +130,31 @@ namespace TestOpenTK2 {
     private void ThreadStart() {
       // The OpenAL context is made on this thread, so all AL calls in this class must stay on it.
       using (new AudioContext()) {
-        int mySource = AL.GenBuffer();
-        int mySource1 = AL.GenSource();
+        int propSound = AL.GenBuffer();
+        int propSource = AL.GenSource();
 
         int explosionSound = AL.GenBuffer();
         int explosionSource = AL.GenSource();
 
         int bits, channels, rate;
         byte[] myWaveData = LoadWave(File.Open(propFilename, FileMode.Open), out channels, out bits, out rate);
-        AL.BufferData(mySource, GetSoundFormat(channels, bits), myWaveData, myWaveData.Length, rate);
+        AL.BufferData(propSound, GetSoundFormat(channels, bits), myWaveData, myWaveData.Length, rate);
         myWaveData = LoadWave(File.Open(explosionFilename, FileMode.Open), out channels, out bits, out rate);
         AL.BufferData(explosionSound, GetSoundFormat(channels, bits), myWaveData, myWaveData.Length, rate);
 
         // The engine buffer loops so it plays continuously until stopped.
-        AL.Source(mySource1, ALSourcei.Buffer, mySource);
-        AL.Source(mySource1, ALSourceb.Looping, true);
+        AL.Source(propSource, ALSourcei.Buffer, propSound);
+        AL.Source(propSource, ALSourceb.Looping, true);
 
         AL.Source(explosionSource, ALSourcei.Buffer, explosionSound);
-        AL.SourcePlay(mySource1);
+        AL.SourcePlay(propSource);
 
         while (true) {
           // The lock is held only while copying to OpenAL so the game thread is not blocked during
           // sleeps.
           lock (myLock) {
-            AL.Source(mySource1, ALSource3f.Position, ref sourcePos);
-            AL.Source(mySource1, ALSource3f.Velocity, ref sourceVel);
+            AL.Source(propSource, ALSource3f.Position, ref sourcePos);
+            AL.Source(propSource, ALSource3f.Velocity, ref sourceVel);
 
             AL.Listener(ALListener3f.Position, ref listenerPos);
             AL.Listener(ALListener3f.Velocity, ref listenerVel);
@@ -163,7 +163,7 @@ namespace TestOpenTK2 {
           // The flag is read and cleared without the lock, so an Explode call during playback is
           // lost when it is reset.
           if ( explosionOccuring ) {
-            AL.SourceStop(mySource1);
+            AL.SourceStop(propSource);
             Vector3 zero = Vector3.Zero;
             // The listener is moved to the origin so the explosion is not shifted by the plane's
             // position or Doppler.
@@ -177,7 +177,7 @@ namespace TestOpenTK2 {
               AL.GetSource(explosionSource, ALGetSourcei.SourceState, out current);
             } while ( current == (int)ALSourceState.Playing );
             explosionOccuring = false;
-            AL.SourcePlay(mySource1);
+            AL.SourcePlay(propSource);
           }
           Thread.Sleep(30);
         }
