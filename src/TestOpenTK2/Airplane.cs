@@ -103,7 +103,7 @@ namespace TestOpenTK2 {
       // we use the joystick's x-axis to control roll.
       float absX = controller.GetJoystick().X;
       // A joystick X in 0..1 maps to -1.5..1.5 degrees per frame, so 0.5 means no roll.
-      float bankingSpeed = (absX * 3 - 1.5f);
+      float bankingSpeed = (absX * MAX_BANK_SPEED - MAX_BANK_SPEED / 2);
       if (bankingSpeed != 0)
         Console.Write("");
       Quaternion bank = Quaternion.FromAxisAngle(target, MathHelper.DegreesToRadians(bankingSpeed));
