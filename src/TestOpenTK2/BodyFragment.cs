@@ -40,7 +40,6 @@ namespace TestOpenTK2 {
       GL.TexEnv(TextureEnvTarget.TextureEnv, TextureEnvParameter.TextureEnvMode, (int)All.Modulate);
 
       //Material properties of this fragment
-      Color4 color4 = Color4.Blue;
       GL.Material(MaterialFace.FrontAndBack, MaterialParameter.Ambient, material.Ka);
       GL.Material(MaterialFace.FrontAndBack, MaterialParameter.Diffuse, material.Kd);
       GL.Material(MaterialFace.FrontAndBack, MaterialParameter.Specular, material.Ks);
@@ -120,8 +119,7 @@ namespace TestOpenTK2 {
           // the same body.
           parent.normals.Add(sum);
           face.normals[i] = parent.normals.Count - 1;
-          globalMapping.Add(key: vertex,
-                        value: parent.normals.Count - 1);
+          globalMapping.Add(vertex, parent.normals.Count - 1);
           //We need not consider texture coords 'cause only one triangle occupies one vertice of the texture
           //If we use planar mapping
         }

@@ -251,7 +251,7 @@ namespace TestOpenTK2 {
             }
         
             // With no player pixels this is 0/0, which gives NaN.
-            float meanDepth = (float)totalDepth/(float)totalBits;
+            float meanDepth = (float)totalDepth/totalBits;
             if (float.IsNaN(meanDepth)) {
                 // Any value above 1 clamps to 1 and inverts to 0, so with no player visible
                 // throttle ends at 0.
